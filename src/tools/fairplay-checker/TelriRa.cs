@@ -92,6 +92,7 @@ namespace TelriRa
 
             var safety = new Label { Dock = DockStyle.Bottom, Height = 48, Padding = new Padding(28, 15, 20, 8), Text = "Important : une alerte exige une vérification humaine et ne constitue jamais, à elle seule, une preuve de triche.", ForeColor = Color.FromArgb(255, 183, 133), BackColor = Color.FromArgb(35, 18, 12) };
             Controls.Add(safety);
+            deviceList.BringToFront(); entry.SendToBack(); header.SendToBack();
         }
 
         static void StyleButton(Button button, bool primary)
@@ -126,8 +127,8 @@ namespace TelriRa
                 if (!monitoring)
                 {
                     baselineIds = new HashSet<string>(results.Select(delegate(DeviceResult x) { return x.RawId; }), StringComparer.OrdinalIgnoreCase);
-                    addedIds.Clear(); monitoring = true; finalized = false; lastResults = results;
-                    await SendCurrentReport(false);
+                    addedIds.Clear(); finalized = false; lastResults = results;
+                    await SendCurrentReport(false); monitoring = true;
                     await SendHeartbeat(false);
                     monitorTimer.Start();
                     scanButton.Text = "Finaliser le contrôle";
@@ -229,7 +230,7 @@ namespace TelriRa
             try
             {
                 var psi = new ProcessStartInfo("bcdedit.exe", "/enum {current}") { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
-                using (var process = Process.Start(psi)) { string output = process.StandardOutput.ReadToEnd(); process.WaitForExit(3000); if (process.ExitCode == 0) { string[] lines = output.Split('\n'); string line = lines.FirstOrDefault(delegate(string x) { return x.IndexOf("testsigning", StringComparison.OrdinalIgnoreCase) >= 0; }); testSigning = line != null && Regex.IsMatch(line, "(yes|oui|on|activé|active)", RegexOptions.IgnoreCase); } }
+                using (var process = Process.Start(psi)) { string output = process.StandardOutput.ReadToEnd(); process.WaitForExit(3000); if (process.ExitCode == 0) { string[] lines = output.Split('\n'); string line = lines.FirstOrDefault(delegate(string x) { return x.IndexOf("testsigning", StringComparison.OrdinalIgnoreCase) >= 0; }); testSigning = line != null && Regex.IsMatch(line, @"\b(yes|oui|on|activé|active)\b", RegexOptions.IgnoreCase); } }
             }
             catch { }
             return new SecurityResult { secureBoot = secureBoot, tpmReady = tpmReady, testSigning = testSigning };
