@@ -18,6 +18,7 @@ namespace FairPlay.Tests
     public sealed class StandIns : IDisposable
     {
         public readonly string Machine = Path.Combine(Path.GetTempPath(), "fairplay-" + Guid.NewGuid().ToString("N"));
+        public const string SecureBoot = "registry/LocalMachine/system/currentcontrolset/control/secureboot/state/values.xml";
         public readonly List<string> Lines = new List<string>();
         public Control Ui;
         Process process;
@@ -28,7 +29,7 @@ namespace FairPlay.Tests
             var ui = new Thread(delegate() { Ui = new Control(); Ui.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA); ui.Start();
             Assert.True(ready.Wait(10000));
-            Directory.CreateDirectory(Path.Combine(Machine, "registry/LocalMachine/system/currentcontrolset/control/secureboot/state"));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Machine, SecureBoot)));
             File.WriteAllText(Path.Combine(Machine, "codes.txt"), "match.jeton\n");
             Environment.SetEnvironmentVariable("STUB_MACHINE_DIR", Machine);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Machine, "registry"));
@@ -74,7 +75,7 @@ namespace FairPlay.Tests
             Devices("");
             Machine("Win32_Tpm.json", "[{\"IsActivated_InitialValue\": true, \"IsEnabled_InitialValue\": true}]");
             Machine("bcdedit.txt", "identificateur {current}\ntestsigning Non\n");
-            Machine("registry/LocalMachine/system/currentcontrolset/control/secureboot/state/values.xml", "<values><value name=\"UEFISecureBootEnabled\" type=\"int\">1</value></values>");
+            Machine(StandIns.SecureBoot, "<values><value name=\"UEFISecureBootEnabled\" type=\"int\">1</value></values>");
         }
 
         void Machine(string name, string content) { File.WriteAllText(Path.Combine(standIns.Machine, name), content); }
@@ -201,7 +202,7 @@ namespace FairPlay.Tests
             Open("match.jeton");
             Run("ScanClicked");
             Assert.Equal(new[] { "OK", "À EXAMINER", "OK" }, new[] { Text("secureBootValue"), Text("tpmValue"), Text("testSigningValue") });
-            File.Delete(Path.Combine(standIns.Machine, "registry/LocalMachine/system/currentcontrolset/control/secureboot/state/values.xml"));
+            File.Delete(Path.Combine(standIns.Machine, StandIns.SecureBoot));
             File.Delete(Path.Combine(standIns.Machine, "Win32_Tpm.json"));
             Machine("bcdedit.txt", "identificateur {current}\ntestsigning Oui\n");
             Run("ScanClicked");
