@@ -82,7 +82,7 @@ namespace FairPlay.Tests
 
         void Devices(string added)
         {
-            Machine("Win32_PnPEntity.json", "[{\"Name\": \"Clavier HID\", \"PNPClass\": \"Keyboard\", \"Status\": \"OK\", \"PNPDeviceID\": \"" + Keyboard.Replace("\\", "\\\\") + "\"}," +
+            Machine("Win32_PnPEntity.json", "[{\"Name\": \"Clavier HID\", \"PNPClass\": \"Keyboard\", \"Status\": \"Degraded\", \"PNPDeviceID\": \"" + Keyboard.Replace("\\", "\\\\") + "\"}," +
                 "{\"Name\": \"Cronus Zen\", \"PNPClass\": \"HIDClass\", \"Status\": \"OK\", \"PNPDeviceID\": \"USB\\\\VID_2508&PID_0001\\\\1\"}," +
                 "{\"Name\": \"Realtek High Definition Audio\", \"PNPClass\": \"MEDIA\", \"Status\": \"OK\", \"PNPDeviceID\": \"HDAUDIO\\\\FUNC_01\\\\1\"}" + added + "]");
         }
@@ -292,6 +292,7 @@ namespace FairPlay.Tests
             standIns.Stop();
             try { FastMonitor(); Assert.True(Eventually(delegate { return Text("statusTitle") == "ORANGE · Connexion perdue"; })); }
             finally { standIns.Start(); }
+            Assert.True(Eventually(delegate { return Text("statusTitle") == "VERT · Application connectée"; }));
         }
     }
 }

@@ -129,11 +129,11 @@ namespace TelriRa
                     baselineIds = new HashSet<string>(results.Select(delegate(DeviceResult x) { return x.RawId; }), StringComparer.OrdinalIgnoreCase);
                     addedIds.Clear(); finalized = false; lastResults = results;
                     await SendCurrentReport(false); monitoring = true;
+                    statusTitle.Text = "VERT · Application connectée";
+                    statusDetail.Text = "Obligatoire : laissez l'application ouverte et connectée pendant tout le match.";
                     await SendHeartbeat(false);
                     monitorTimer.Start();
                     scanButton.Text = "Finaliser le contrôle";
-                    statusTitle.Text = "VERT · Application connectée";
-                    statusDetail.Text = "Obligatoire : laissez l'application ouverte et connectée pendant tout le match.";
                 }
                 else
                 {
@@ -192,7 +192,7 @@ namespace TelriRa
                         @class = cls,
                         reason = matched == null ? "Aucune correspondance locale. Ce résultat ne garantit pas la conformité." : matched.reason,
                         deviceIdSha256 = Sha256(id),
-                        RawId = id + "|" + status
+                        RawId = id
                     });
                 }
             }
@@ -216,7 +216,7 @@ namespace TelriRa
                     string id = Convert.ToString(item["PNPDeviceID"]);
                     string name = Convert.ToString(item["Name"]);
                     string cls = Convert.ToString(item["PNPClass"]);
-                    if (!string.IsNullOrWhiteSpace(id) && IsRelevant(name, cls)) { result.Add(id + "|OK"); }
+                    if (!string.IsNullOrWhiteSpace(id) && IsRelevant(name, cls)) { result.Add(id); }
                 }
             }
             return result;
@@ -346,6 +346,7 @@ namespace TelriRa
                 using (HttpResponseMessage response = await client.PostAsync(config.portalBaseUrl.TrimEnd('/') + "/api/fairplay/heartbeat", body))
                 {
                     if (!response.IsSuccessStatusCode) { throw new InvalidOperationException("Signal de présence refusé."); }
+                    if (!finish && statusTitle.Text.StartsWith("ORANGE")) { statusTitle.Text = "VERT · Application connectée"; statusDetail.Text = "Obligatoire : laissez l'application ouverte et connectée pendant tout le match."; }
                 }
             }
             catch
