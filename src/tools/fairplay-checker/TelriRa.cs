@@ -175,7 +175,7 @@ namespace TelriRa
         List<DeviceResult> ScanDevices()
         {
             var all = new List<DeviceResult>();
-            using (var searcher = new ManagementObjectSearcher("SELECT Name, PNPClass, Status, PNPDeviceID FROM Win32_PnPEntity"))
+            using (var searcher = new ManagementObjectSearcher("SELECT Name, PNPClass, PNPDeviceID FROM Win32_PnPEntity"))
             using (var found = searcher.Get())
             {
                 foreach (ManagementObject item in found)
@@ -183,7 +183,6 @@ namespace TelriRa
                     string name = Convert.ToString(item["Name"]);
                     string cls = Convert.ToString(item["PNPClass"]);
                     string id = Convert.ToString(item["PNPDeviceID"]);
-                    string status = Convert.ToString(item["Status"]);
                     if (!IsRelevant(name, cls) || string.IsNullOrWhiteSpace(id)) { continue; }
                     ReviewRule matched = rules.FirstOrDefault(delegate(ReviewRule rule) { return Regex.IsMatch((name ?? "") + " " + id, rule.pattern, RegexOptions.IgnoreCase); });
                     all.Add(new DeviceResult {
