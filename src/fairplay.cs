@@ -1,9 +1,4 @@
 using System.Collections.Generic;
-using System.Management;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace TelriRa {
     internal sealed class ReviewRule {
@@ -14,7 +9,7 @@ namespace TelriRa {
 
     internal sealed class RuleSet {
         public int version { get; set; }
-        public System.Collections.Generic.List<ReviewRule> reviewRules { get; set; }
+        public List<ReviewRule> reviewRules { get; set; }
     }
 
     internal sealed class DeviceResult {
