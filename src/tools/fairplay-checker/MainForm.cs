@@ -228,7 +228,7 @@ namespace TelriRa
             try
             {
                 var psi = new ProcessStartInfo("bcdedit.exe", "/enum {current}") { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
-                using (var process = Process.Start(psi)) { string output = process.StandardOutput.ReadToEnd(); process.WaitForExit(3000); if (process.ExitCode == 0) { string[] lines = output.Split('\n'); string line = lines.FirstOrDefault(delegate(string x) { return x.IndexOf("testsigning", StringComparison.OrdinalIgnoreCase) >= 0; }); testSigning = line != null && Regex.IsMatch(line, @"\b(yes|oui|on|activé|active)\b", RegexOptions.IgnoreCase); } }
+                using (var process = Process.Start(psi)) { string output = process.StandardOutput.ReadToEnd(); process.WaitForExit(3000); if (process.ExitCode == 0) { string line = output.Split('\n').FirstOrDefault(delegate(string x) { return x.IndexOf("testsigning", StringComparison.OrdinalIgnoreCase) >= 0; }); testSigning = line != null && Regex.IsMatch(line, @"\b(yes|oui|on|activé|active)\b", RegexOptions.IgnoreCase); } }
             }
             catch { }
             return new SecurityResult { secureBoot = secureBoot, tpmReady = tpmReady, testSigning = testSigning };
